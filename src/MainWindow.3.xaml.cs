@@ -1,0 +1,876 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Media;
+using System.Net.Http;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Input;
+using System.Windows.Interop;
+using System.Windows.Markup;
+using System.Windows.Media;
+using System.Windows.Media.Animation;
+using System.Windows.Media.Effects;
+using System.Windows.Threading;
+using Microsoft.Win32;
+using BinaryReader = System.IO.BinaryReader;
+using Color = System.Windows.Media.Color;
+using FontFamily = System.Windows.Media.FontFamily;
+using Forms = System.Windows.Forms;
+using Point = System.Windows.Point;
+using Size = System.Windows.Size;
+using Timer = System.Windows.Threading.DispatcherTimer;
+using WpfApplication = System.Windows.Application;
+
+namespace QuaroZo
+{
+    public partial class MainWindow : Window
+    {
+        /// <summary>
+        /// Runs on each schedule check. Music 1 wins over Music 2, and Music 2 over Music 3, when
+        /// their enabled windows overlap. An unparsable time in any slot stops the whole check,
+        /// even for slots that are off.
+        /// </summary>
+        void CheckAutoplaySchedule()
+        {
+            if (!_isReady) return;
+            if (!TryGetAutoplayWindow(1, out var start, out var end))
+            {
+                ShowAutoplayValidation(1, "Use times like 4:00 PM and 10:30 PM.");
+                return;
+            }
+            if (!TryGetAutoplayWindow(2, out var start2, out var end2))
+            {
+                ShowAutoplayValidation(2, "Use times like 10:30 PM and 4:00 PM.");
+                return;
+            }
+            if (!TryGetAutoplayWindow(3, out var start3, out var end3))
+            {
+                ShowAutoplayValidation(3, "Use times like 1:00 AM and 2:00 AM.");
+                return;
+            }
+            var now = DateTime.Now;
+            bool inWindow1 = _settings.AutoplayEnabled && IsTimeInsideWindow(now.TimeOfDay, start, end);
+            bool inWindow2 = _settings.Music2AutoplayEnabled && IsTimeInsideWindow(now.TimeOfDay, start2, end2);
+            bool inWindow3 = _settings.Music3AutoplayEnabled && IsTimeInsideWindow(now.TimeOfDay, start3, end3);
+            int desiredSource = inWindow1 ? 1 : inWindow2 ? 2 : inWindow3 ? 3 : 0;
+            // Outside every enabled window, playback is stopped only on the first check after
+            // leaving one. Music the user starts outside a window is left alone.
+            if (desiredSource == 0)
+            {
+                if (_wasInAutoplayWindow)
+                {
+                    _autoplaySuppressedByUser = false;
+                    _currentAutoplayWindowKey = null;
+                    _autoplayNoTracksNotifiedKey = null;
+                    _resumeMusicAfterPrayerSilence = false;
+                    // The reported stop time is the end of the slot that was playing, not of slot
+                    // 1.
+                    if (_isPlaying) StopMusicForAutoplayEnd(_activeMusicSource == 2 ? end2 : _activeMusicSource == 3 ? end3 : end);
+                }
+                _wasInAutoplayWindow = false;
+                return;
+            }
+            var activeStart = desiredSource == 2 ? start2 : desiredSource == 3 ? start3 : start;
+            var activeEnd = desiredSource == 2 ? end2 : desiredSource == 3 ? end3 : end;
+            // The source number is part of the key, so switching to another timer on the same day
+            // counts as a new window. A new window resets user suppression and the no-tracks
+            // notice.
+            var windowKey = $"{desiredSource}:{GetAutoplayWindowKey(now, activeStart, activeEnd)}";
+            if (!string.Equals(_currentAutoplayWindowKey, windowKey, StringComparison.Ordinal))
+            {
+                _currentAutoplayWindowKey = windowKey;
+                _autoplaySuppressedByUser = false;
+                _autoplayNoTracksNotifiedKey = null;
+            }
+            _wasInAutoplayWindow = true;
+            // If music is currently playing and a different source's window is active, stop it
+            if (_isPlaying && _activeMusicSource != desiredSource)
+            {
+                _musicPlayer.Stop();
+                _isPlaying = false;
+            }
+            if (_activeMusicSource != desiredSource)
+            {
+                LoadMusicSource(desiredSource, forceReload: true, restorePlaybackState: false);
+            }
+            // User suppression, active playback and a prayer pause or athan all leave the loaded
+            // source in place but skip starting a track.
+            if (_autoplaySuppressedByUser || _isPlaying || IsAutoplayTemporarilyBlocked())
+            {
+                return;
+            }
+            if (GetTracksForSource(desiredSource).Count == 0)
+            {
+                // The status message is shown once per window, so repeated checks do not overwrite
+                // other status text.
+                if (!string.Equals(_autoplayNoTracksNotifiedKey, windowKey, StringComparison.Ordinal))
+                {
+                    _autoplayNoTracksNotifiedKey = windowKey;
+                    StatusText.Text = $"{GetMusicSourceName(desiredSource)} timer is waiting for music files";
+                }
+                return;
+            }
+            var track = GetAutoplayTrack();
+            if (track != null)
+            {
+                PlayTrack(track);
+                // PlayTrack can fail to start, so the timer message is shown only when playback
+                // actually began.
+                if (_isPlaying)
+                    StatusText.Text = $"{GetMusicSourceName(desiredSource)} timer started until {FormatClockTime(activeEnd)}";
+            }
+        }
+
+        void StopMusicForAutoplayEnd(TimeSpan end)
+        {
+            _musicPlayer.Stop();
+            _isPlaying = false;
+            _resumeMusicAfterPrayerSilence = false;
+            UpdateTransportControls();
+            StatusText.Text = GetMusicSourceName(_activeMusicSource) + " timer stopped at " + FormatClockTime(end);
+        }
+
+        /// <summary>
+        /// Picks the first of these that belongs to the active source: the selected list item, the
+        /// current track, or the first track. Returns null when the source has no tracks.
+        /// </summary>
+        MusicTrack GetAutoplayTrack()
+        {
+            var tracks = GetTracksForSource(_activeMusicSource);
+            if (tracks.Count == 0) return null;
+            var selected = MusicList.SelectedItem as MusicTrack;
+            if (selected != null && selected.Source == _activeMusicSource) return selected;
+            var currentPath = GetCurrentTrackPath();
+            var currentIndex = FindTrackIndexInSource(currentPath, _activeMusicSource);
+            return currentIndex >= 0 ? tracks[currentIndex] : tracks.FirstOrDefault();
+        }
+
+        bool IsAutoplayTemporarilyBlocked()
+        {
+            return _isAthanPlaying || (_musicSilenceUntil.HasValue && DateTime.Now < _musicSilenceUntil.Value);
+        }
+
+        /// <summary>
+        /// Suppression is set only while inside the active source's window. It is cleared again
+        /// when a new window key starts or the user starts playback.
+        /// </summary>
+        void SuppressAutoplayForCurrentWindow()
+        {
+            if (!TryGetAutoplayWindow(_activeMusicSource, out var start, out var end))
+            {
+                return;
+            }
+            var now = DateTime.Now.TimeOfDay;
+            var inWindow = IsTimeInsideWindow(now, start, end);
+            if (inWindow)
+            {
+                _autoplaySuppressedByUser = true;
+            }
+        }
+
+        void ClearAutoplaySuppression()
+        {
+            _autoplaySuppressedByUser = false;
+        }
+
+        /// <summary>
+        /// Both times must parse before anything is stored. Values are saved in normalized "h:mm
+        /// tt" form and written back to the boxes. Then the window state is reset and the schedule
+        /// is checked at once, so a new window takes effect without waiting for the next check.
+        /// </summary>
+        bool SaveAutoplaySettingsFromUi(int source)
+        {
+            source = NormalizeMusicSource(source);
+            var startBox = source == 2 ? Music2StartBox : source == 3 ? Music3StartBox : AutoplayStartBox;
+            var endBox = source == 2 ? Music2EndBox : source == 3 ? Music3EndBox : AutoplayEndBox;
+            if (!TryParseClockTime(startBox.Text, true, out var start))
+            {
+                ShowAutoplayValidation(source, "Start time needs AM/PM, for example 4:00 PM.");
+                return false;
+            }
+            if (!TryParseClockTime(endBox.Text, true, out var end))
+            {
+                ShowAutoplayValidation(source, "End time needs AM/PM, for example 10:30 PM.");
+                return false;
+            }
+            if (source == 2)
+            {
+                _settings.Music2StartTime = FormatClockTime(start);
+                _settings.Music2EndTime = FormatClockTime(end);
+                Music2StartBox.Text = _settings.Music2StartTime;
+                Music2EndBox.Text = _settings.Music2EndTime;
+            }
+            else if (source == 3)
+            {
+                _settings.Music3StartTime = FormatClockTime(start);
+                _settings.Music3EndTime = FormatClockTime(end);
+                Music3StartBox.Text = _settings.Music3StartTime;
+                Music3EndBox.Text = _settings.Music3EndTime;
+            }
+            else
+            {
+                _settings.AutoplayStartTime = FormatClockTime(start);
+                _settings.AutoplayEndTime = FormatClockTime(end);
+                AutoplayStartBox.Text = _settings.AutoplayStartTime;
+                AutoplayEndBox.Text = _settings.AutoplayEndTime;
+            }
+            // Saving counts as a new window: suppression, the window key and the no-tracks notice
+            // are cleared before the recheck.
+            SaveSettings();
+            _autoplaySuppressedByUser = false;
+            _currentAutoplayWindowKey = null;
+            _autoplayNoTracksNotifiedKey = null;
+            if (source == 2)
+                UpdateMusic2SummaryText();
+            else if (source == 3)
+                UpdateMusic3SummaryText();
+            else
+                UpdateAutoplaySummaryText();
+            CheckAutoplaySchedule();
+            return true;
+        }
+
+        void UpdateAutoplaySummaryText()
+        {
+            if (AutoplayHintText == null) return;
+            if (!TryGetAutoplayWindow(1, out var start, out var end))
+            {
+                ShowAutoplayValidation(1, "Use times like 4:00 PM and 10:30 PM.");
+                return;
+            }
+            var text = FormatClockTime(start) + " to " + FormatClockTime(end);
+            // Marks the window as overnight when it wraps midnight.
+            if (end < start) text += " overnight";
+            AutoplayHintText.Text = _settings.AutoplayEnabled ? text : "Off: " + text;
+            AutoplayHintText.Foreground = new SolidColorBrush(Color.FromRgb(159, 196, 233));
+        }
+
+        void UpdateMusic2SummaryText()
+        {
+            if (Music2HintText == null) return;
+            if (!TryGetAutoplayWindow(2, out var start, out var end))
+            {
+                ShowAutoplayValidation(2, "Use times like 10:30 PM and 4:00 PM.");
+                return;
+            }
+            var text = FormatClockTime(start) + " to " + FormatClockTime(end);
+            if (end < start) text += " overnight";
+            Music2HintText.Text = _settings.Music2AutoplayEnabled ? text : "Off: " + text;
+            Music2HintText.Foreground = new SolidColorBrush(Color.FromRgb(159, 196, 233));
+        }
+
+        void UpdateMusic3SummaryText()
+        {
+            if (Music3HintText == null) return;
+            if (!TryGetAutoplayWindow(3, out var start, out var end))
+            {
+                ShowAutoplayValidation(3, "Use times like 1:00 AM and 2:00 AM.");
+                return;
+            }
+            var text = FormatClockTime(start) + " to " + FormatClockTime(end);
+            if (end < start) text += " overnight";
+            Music3HintText.Text = _settings.Music3AutoplayEnabled ? text : "Off: " + text;
+            Music3HintText.Foreground = new SolidColorBrush(Color.FromRgb(159, 196, 233));
+        }
+
+        void ShowAutoplayValidation(int source, string message)
+        {
+            source = NormalizeMusicSource(source);
+            var hint = (source == 2 ? Music2HintText : source == 3 ? Music3HintText : AutoplayHintText);
+            if (hint == null) return;
+            hint.Text = message;
+            hint.Foreground = new SolidColorBrush(Color.FromRgb(248, 113, 113));
+        }
+
+        /// <summary>
+        /// The out values are zero whenever parsing fails. Any source number is normalized first,
+        /// and everything other than 2 and 3 reads the Music 1 settings.
+        /// </summary>
+        bool TryGetAutoplayWindow(int source, out TimeSpan start, out TimeSpan end)
+        {
+            start = TimeSpan.Zero;
+            end = TimeSpan.Zero;
+            source = NormalizeMusicSource(source);
+            if (source == 2)
+            {
+                return TryParseClockTime(_settings.Music2StartTime, true, out start) &&
+                       TryParseClockTime(_settings.Music2EndTime, true, out end);
+            }
+            if (source == 3)
+            {
+                return TryParseClockTime(_settings.Music3StartTime, true, out start) &&
+                       TryParseClockTime(_settings.Music3EndTime, true, out end);
+            }
+            return TryParseClockTime(_settings.AutoplayStartTime, true, out start) &&
+                   TryParseClockTime(_settings.AutoplayEndTime, true, out end);
+        }
+
+        /// <summary>
+        /// The end is exclusive and the start inclusive. Equal start and end mean an empty window,
+        /// not a full day. When end is earlier than start the window wraps midnight. Example: 10:30
+        /// PM to 4:00 AM contains 11:00 PM and 3:59 AM but not 4:00 AM.
+        /// </summary>
+        static bool IsTimeInsideWindow(TimeSpan current, TimeSpan start, TimeSpan end)
+        {
+            if (start == end) return false;
+            if (start < end) return current >= start && current < end;
+            return current >= start || current < end;
+        }
+
+        /// <summary>
+        /// Keys a window by the date it started on, so an overnight window keeps one key across
+        /// midnight. Example: 10:30 PM to 4:00 AM checked at 1:00 AM on the 6th gives the 5th's
+        /// date, the same key it had at 11:00 PM on the 5th.
+        /// </summary>
+        static string GetAutoplayWindowKey(DateTime now, TimeSpan start, TimeSpan end)
+        {
+            var key = now.Date;
+            // Only an overnight window (end earlier than start), checked in its after-midnight
+            // part, belongs to the previous day.
+            if (end < start && now.TimeOfDay < end)
+            {
+                key = key.AddDays(-1);
+            }
+            return key.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>
+        /// Falls back when the stored text does not parse, so settings always keep a value that
+        /// parses back.
+        /// </summary>
+        static string NormalizeClockTimeSetting(string value, string fallback)
+        {
+            return TryParseClockTime(value, true, out var time) ? FormatClockTime(time) : fallback;
+        }
+
+        /// <summary>
+        /// Formats through today's date so the TimeSpan prints as a 12-hour clock time with AM/PM
+        /// in invariant culture.
+        /// </summary>
+        static string FormatClockTime(TimeSpan value)
+        {
+            var dt = DateTime.Today;
+            dt = dt.Add(value);
+            return dt.ToString("h:mm tt", CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>
+        /// Tries the fixed clock formats first, then invariant parsing, then the user's culture.
+        /// Null, empty and whitespace input fail. Only the time of day is kept from the parsed
+        /// value.
+        /// </summary>
+        static bool TryParseClockTime(string value, bool preferPm, out TimeSpan result)
+        {
+            result = TimeSpan.Zero;
+            var text = value?.Trim();
+            if (string.IsNullOrWhiteSpace(text)) return false;
+
+            if (DateTime.TryParseExact(text, ClockTimeFormats, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces, out var exact) ||
+                DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces, out exact) ||
+                DateTime.TryParse(text, CultureInfo.CurrentCulture, DateTimeStyles.AllowWhiteSpaces, out exact))
+            {
+                result = exact.TimeOfDay;
+                if (preferPm) result = ApplyPreferredPm(text, result);
+                return true;
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// Bare hours from 1 to 11 with no AM/PM are read as afternoon. Example: "4:00" becomes
+        /// 4:00 PM, while "04:00" and "12:30" stay as they were parsed.
+        /// </summary>
+        static TimeSpan ApplyPreferredPm(string text, TimeSpan time)
+        {
+            // Text that names AM or PM, or a time already at or past noon, is never shifted.
+            if (TextHasMeridiem(text) || time.Hours >= 12) return time;
+            if (TryGetLeadingHour(text, out var hour, out var hasLeadingZero)
+                && !hasLeadingZero && hour >= 1 && hour <= 11)
+            {
+                return time.Add(TimeSpan.FromHours(12));
+            }
+            return time;
+        }
+
+        static bool TextHasMeridiem(string text)
+        {
+            return text.Contains("AM", StringComparison.OrdinalIgnoreCase) ||
+                   text.Contains("PM", StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>
+        /// Reads the run of digits at the start of the text. A leading zero counts only when there
+        /// are at least two digits, so "0" alone does not block the PM shift.
+        /// </summary>
+        static bool TryGetLeadingHour(string text, out int hour, out bool hasLeadingZero)
+        {
+            hour = 0;
+            hasLeadingZero = false;
+            var digits = new string(text.TrimStart().TakeWhile(char.IsDigit).ToArray());
+            if (digits.Length == 0) return false;
+            hasLeadingZero = digits.Length > 1 && digits[0] == '0';
+            return int.TryParse(digits, NumberStyles.Integer, CultureInfo.InvariantCulture, out hour);
+        }
+
+        /// <summary>
+        /// Also sets the status text, so callers only need to return when this is true.
+        /// </summary>
+        bool IsMusicBlockedForPrayer()
+        {
+            if (_isAthanPlaying)
+            {
+                StatusText.Text = "Athan is playing. Controls are locked until it finishes.";
+                return true;
+            }
+
+            if (_musicSilenceUntil.HasValue && DateTime.Now < _musicSilenceUntil.Value)
+            {
+                StatusText.Text = $"Music is paused for prayer until {_musicSilenceUntil.Value:h:mm tt}.";
+                return true;
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// Does nothing while the athan plays or the pause is still running. It resumes only when
+        /// music was playing when the pause began.
+        /// </summary>
+        void CheckPostAthanResume()
+        {
+            if (_isAthanPlaying || !_musicSilenceUntil.HasValue || DateTime.Now < _musicSilenceUntil.Value) return;
+            // The pause is cleared before the controls are refreshed, so the buttons are enabled
+            // again.
+            _musicSilenceUntil = null;
+            _onlyMusicPauseActive = false;
+            ApplyMusicSilenceUiState();
+            UpdateOnlyMusicHintText();
+            if (_resumeMusicAfterPrayerSilence)
+            {
+                // Continues the paused track at its position rather than restarting or picking a
+                // track.
+                _musicPlayer.Play();
+                _isPlaying = true;
+                _resumeMusicAfterPrayerSilence = false;
+                UpdateTransportControls();
+                StatusText.Text = "Music resumed after prayer pause";
+            }
+            else
+            {
+                StatusText.Text = "Prayer pause finished";
+            }
+        }
+
+        /// <summary>
+        /// Returns early until all the transport buttons exist, since this can run before the
+        /// window's controls are built.
+        /// </summary>
+        void ApplyMusicSilenceUiState()
+        {
+            if (PreviousButton == null || PlayPauseButton == null || StopButton == null ||
+                NextButton == null || ShuffleButton == null || RepeatButton == null)
+                return;
+
+            // True here means the controls may be used: no athan playing and no pause still
+            // running.
+            bool blocked = !_isAthanPlaying && (_musicSilenceUntil == null || DateTime.Now >= _musicSilenceUntil.Value);
+            PreviousButton.IsEnabled = blocked;
+            PlayPauseButton.IsEnabled = blocked;
+            StopButton.IsEnabled = blocked;
+            NextButton.IsEnabled = blocked;
+            ShuffleButton.IsEnabled = blocked;
+            RepeatButton.IsEnabled = blocked;
+            MusicList.IsEnabled = blocked;
+            ProgressSlider.IsEnabled = blocked;
+        }
+
+        /// <summary>
+        /// The window's own minimize, maximize and close buttons stay usable. Re-enabling goes
+        /// through the prayer state, so a running pause keeps the transport locked.
+        /// </summary>
+        void SetAppControlsEnabled(bool enabled)
+        {
+            foreach (var control in FindVisualChildren<Control>(this))
+            {
+                if (control == MinimizeWindowButton || control == MaximizeWindowButton || control == CloseWindowButton) continue;
+                control.IsEnabled = enabled;
+            }
+            if (enabled)
+            {
+                ApplyMusicSilenceUiState();
+            }
+        }
+
+        /// <summary>
+        /// Depth-first walk of the visual tree. It returns nested matches too, and yields nothing
+        /// for a null parent.
+        /// </summary>
+        static IEnumerable<T> FindVisualChildren<T>(DependencyObject parent) where T : DependencyObject
+        {
+            if (parent == null) yield break;
+            var count = VisualTreeHelper.GetChildrenCount(parent);
+            for (int i = 0; i < count; i++)
+            {
+                var child = VisualTreeHelper.GetChild(parent, i);
+                if (child is T typed) yield return typed;
+                foreach (var nested in FindVisualChildren<T>(child)) yield return nested;
+            }
+        }
+
+        void OpenFolder(string folder)
+        {
+            if (!Directory.Exists(folder)) Directory.CreateDirectory(folder);
+            Process.Start(new ProcessStartInfo(folder) { UseShellExecute = true });
+        }
+
+        void ChooseMusicButton_Click(object sender, RoutedEventArgs e)
+        {
+            ChooseMusicFolder(1);
+        }
+
+        void ChooseMusic2Button_Click(object sender, RoutedEventArgs e)
+        {
+            ChooseMusicFolder(2);
+        }
+
+        void ChooseMusic3Button_Click(object sender, RoutedEventArgs e)
+        {
+            ChooseMusicFolder(3);
+        }
+
+        /// <summary>
+        /// Fills the first empty slot, Music 2 before Music 3. It does nothing when both are set.
+        /// </summary>
+        void AddMusicFolderButton_Click(object sender, RoutedEventArgs e)
+        {
+            int slot = string.IsNullOrWhiteSpace(_settings.Music2Directory) ? 2 :
+                       string.IsNullOrWhiteSpace(_settings.Music3Directory) ? 3 : 0;
+            if (slot != 0) ChooseMusicFolder(slot);
+        }
+
+        void RemoveMusicFolderButton_Click(object sender, RoutedEventArgs e)
+        {
+            if (sender is not Button { Tag: string label })
+                return;
+
+            // The button's Tag carries the slot label. Anything else maps to Music 1, which is
+            // never removed.
+            int source = label switch { "Music 2" => 2, "Music 3" => 3, _ => 1 };
+            if (source == 1) return; // can never remove Music 1
+            if (string.IsNullOrWhiteSpace(GetMusicDirectory(source))) return;
+
+            var language = _settings.Language;
+            var message = language switch
+            {
+                "ku" => $"دڵنیایت دەتەوێت {label} لە MyApp Player لاببەیت؟" +
+                        "\n\nفایلەکانی گۆرانی ناسڕێنەوە.",
+                "ar" => $"هل تريد إزالة {label} من MyApp Player؟" +
+                        "\n\nلن يتم حذف ملفات الموسيقى.",
+                _ => $"Remove {label} from MyApp Player?" +
+                        "\n\nYour music files will not be deleted.",
+            };
+            var title = language switch
+            {
+                "ku" => "لابردنی بوخچە",
+                "ar" => "إزالة المجلد",
+                _ => "Remove music folder",
+            };
+            if (MessageBox.Show(message, title, MessageBoxButton.YesNo, MessageBoxImage.Question)
+                != MessageBoxResult.Yes)
+                return;
+
+            // Stops playback only when the current track comes from the folder being removed.
+            bool wasCurrentSource = _currentIndex >= 0 && _currentIndex < _tracks.Count &&
+                                    _tracks[_currentIndex].Source == source;
+            if (wasCurrentSource) StopPlayback();
+            SetMusicDirectory(source, null);
+            ClearMusicLoopPoint(source);
+            if (source == 2) { _settings.Music2AutoplayEnabled = false; Music2AutoplayCheckBox.IsChecked = false; }
+            else { _settings.Music3AutoplayEnabled = false; Music3AutoplayCheckBox.IsChecked = false; }
+            // Falls back to Music 1 when the removed folder was active, then reloads it.
+            if (_activeMusicSource == source) _activeMusicSource = 1;
+            SaveSettings();
+            UpdateMusicFolderControls();
+            LoadMusicSource(_activeMusicSource, forceReload: true, restorePlaybackState: false);
+            StatusText.Text = language switch
+            {
+                "ku" => $"{label} لە پەخشکەر لابرا. فایلەکان نەسڕانەوە.",
+                "ar" => $"تمت إزالة {label} من المشغل. لم تُحذف الملفات.",
+                _ => $"{label} removed from the player. No files were deleted.",
+            };
+            e.Handled = true;
+        }
+
+        void ChooseMusicFolder(int source)
+        {
+            using var dialog = new Forms.OpenFileDialog
+            {
+                Title = $"Choose an MP3 or music file for {GetMusicSourceName(source)}",
+                Filter = "Music files|*.mp3;*.wav;*.m4a;*.aac;*.ogg;*.wma|All files|*.*",
+                Multiselect = true,
+                CheckFileExists = true,
+                InitialDirectory = Directory.Exists(GetMusicDirectory(source))
+                    ? GetMusicDirectory(source)
+                    : Environment.GetFolderPath(Environment.SpecialFolder.MyMusic),
+            };
+            if (dialog.ShowDialog() == Forms.DialogResult.OK)
+            {
+                // The folder of the chosen file becomes the source folder. With several files
+                // picked, only the first one's folder is used.
+                SetMusicDirectory(source, Path.GetDirectoryName(dialog.FileName));
+                SaveSettings();
+                UpdateMusicFolderControls();
+                LoadMusicSource(source, forceReload: true, restorePlaybackState: false);
+            }
+        }
+
+        void OpenMusicButton_Click(object sender, RoutedEventArgs e)
+        {
+            var dir = GetMusicDirectory(_activeMusicSource);
+            if (!string.IsNullOrWhiteSpace(dir))
+                OpenFolder(dir);
+        }
+
+        void OpenAzhansButton_Click(object sender, RoutedEventArgs e)
+        {
+            OpenFolder(_azhansDir);
+        }
+
+        /// <summary>
+        /// Tray calls may come from outside the UI thread, so the work is queued on the dispatcher.
+        /// </summary>
+        internal void SetMusicSourceFromTray(int source)
+        {
+            Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
+                SwitchToMusicSourceAndPlayFirstTrack(source)));
+        }
+
+        internal void TogglePlayPauseFromTray()
+        {
+            Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
+            {
+                if (_isPlaying)
+                {
+                    SuppressAutoplayForCurrentWindow();
+                }
+                else
+                {
+                    ClearAutoplaySuppression();
+                }
+                TogglePlayPause();
+            }));
+        }
+
+        internal void CycleMusicFolderFromTray()
+        {
+            Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(SwitchToNextAvailableMusicFolderAndPlayFirstTrack));
+        }
+
+        void CycleMusicFolderButton_Click(object sender, RoutedEventArgs e)
+        {
+            SwitchToNextAvailableMusicFolderAndPlayFirstTrack();
+        }
+
+        /// <summary>
+        /// Zero means no folder has tracks. The same source back means it is the only one with
+        /// tracks.
+        /// </summary>
+        void SwitchToNextAvailableMusicFolderAndPlayFirstTrack()
+        {
+            var nextSource = GetNextAvailableMusicSource(_activeMusicSource);
+            if (nextSource == 0)
+            {
+                StatusText.Text = "No music folders with tracks found.";
+                return;
+            }
+            if (nextSource == _activeMusicSource)
+            {
+                StatusText.Text = $"{GetMusicSourceName(_activeMusicSource)} is the only folder with tracks.";
+                return;
+            }
+            StopPlayback();
+            LoadMusicSource(nextSource, forceReload: true, restorePlaybackState: false);
+            var first = GetTracksForSource(nextSource).FirstOrDefault();
+            if (first == null)
+            {
+                StatusText.Text = $"{GetMusicSourceName(nextSource)} folder has no tracks.";
+                return;
+            }
+            PlayTrack(first);
+            StatusText.Text = $"{GetMusicSourceName(nextSource)} folder selected";
+        }
+
+        void SwitchToMusicSourceAndPlayFirstTrack(int source)
+        {
+            source = NormalizeMusicSource(source);
+            var sourceName = GetMusicSourceName(source);
+            // Checks for tracks before stopping, so an empty folder does not interrupt current
+            // music.
+            if (GetTracksForSource(source).Count == 0)
+            {
+                StatusText.Text = $"{sourceName} folder has no tracks.";
+                return;
+            }
+            StopPlayback();
+            LoadMusicSource(source, forceReload: true, restorePlaybackState: false);
+            var first = GetTracksForSource(source).FirstOrDefault();
+            if (first == null)
+            {
+                StatusText.Text = $"{sourceName} folder has no tracks.";
+                return;
+            }
+            PlayTrack(first);
+            StatusText.Text = $"{sourceName} folder selected";
+        }
+
+        void MainWindow_SourceInitialized(object sender, EventArgs e)
+        {
+            var handle = new WindowInteropHelper(this).Handle;
+            _windowSource = HwndSource.FromHwnd(handle);
+            _windowSource?.AddHook(WindowMessageHook);
+        }
+
+        void MainWindow_Closed(object sender, EventArgs e)
+        {
+            _windowSource?.RemoveHook(WindowMessageHook);
+            _windowSource = null;
+        }
+
+        /// <summary>
+        /// Handles only the min/max size message, so a maximized borderless window fills the
+        /// monitor's work area instead of covering the taskbar.
+        /// </summary>
+        static IntPtr WindowMessageHook(IntPtr windowHandle, int message, IntPtr wParam, IntPtr lParam, ref bool handled)
+        {
+            if (message == WmGetMinMaxInfo)
+            {
+                ApplyMonitorWorkArea(windowHandle, lParam);
+                handled = true;
+            }
+            return IntPtr.Zero;
+        }
+
+        static void ApplyMonitorWorkArea(IntPtr windowHandle, IntPtr minMaxInfoPointer)
+        {
+            var monitor = MonitorFromWindow(windowHandle, 2u);
+            if (monitor == IntPtr.Zero)
+            {
+                return;
+            }
+
+            var monitorInfo = new MonitorInfo { Size = Marshal.SizeOf<MonitorInfo>() };
+            if (!GetMonitorInfo(monitor, ref monitorInfo))
+            {
+                return;
+            }
+
+            var minMaxInfo = Marshal.PtrToStructure<MinMaxInfo>(minMaxInfoPointer);
+            // The max position is relative to the monitor's top-left corner, not the virtual
+            // screen.
+            minMaxInfo.MaxPosition.X = monitorInfo.WorkArea.Left - monitorInfo.Monitor.Left;
+            minMaxInfo.MaxPosition.Y = monitorInfo.WorkArea.Top - monitorInfo.Monitor.Top;
+            minMaxInfo.MaxSize.X = monitorInfo.WorkArea.Right - monitorInfo.WorkArea.Left;
+            minMaxInfo.MaxSize.Y = monitorInfo.WorkArea.Bottom - monitorInfo.WorkArea.Top;
+            // The edited structure is written back into the message's buffer so the system uses
+            // it.
+            Marshal.StructureToPtr(minMaxInfo, minMaxInfoPointer, false);
+        }
+
+        void MinimizeWindowButton_Click(object sender, RoutedEventArgs e)
+        {
+            WindowState = WindowState.Minimized;
+        }
+
+        void MaximizeWindowButton_Click(object sender, RoutedEventArgs e)
+        {
+            WindowState = WindowState == WindowState.Maximized ? WindowState.Normal : WindowState.Maximized;
+        }
+
+        void CloseWindowButton_Click(object sender, RoutedEventArgs e)
+        {
+            Close();
+        }
+
+        void Window_StateChanged(object sender, EventArgs e)
+        {
+            UpdateWindowStateIcon();
+        }
+
+        void UpdateWindowStateIcon()
+        {
+            if (MaximizeIcon == null || RestoreIcon == null || MaximizeWindowButton == null)
+            {
+                return;
+            }
+
+            var maximized = WindowState == WindowState.Maximized;
+            MaximizeIcon.Visibility = maximized ? Visibility.Collapsed : Visibility.Visible;
+            RestoreIcon.Visibility = maximized ? Visibility.Visible : Visibility.Collapsed;
+            MaximizeWindowButton.ToolTip = maximized ? "Restore" : "Maximize";
+        }
+
+        void RefreshButton_Click(object sender, RoutedEventArgs e)
+        {
+            LoadMusicSource(_activeMusicSource, forceReload: true, restorePlaybackState: false);
+        }
+
+        void SearchBox_TextChanged(object sender, TextChangedEventArgs e)
+        {
+            _tracksView.Refresh();
+        }
+
+        /// <summary>
+        /// Choosing a track by hand lifts any autoplay suppression.
+        /// </summary>
+        void MusicList_MouseDoubleClick(object sender, MouseButtonEventArgs e)
+        {
+            ClearAutoplaySuppression();
+            PlayTrack(MusicList.SelectedItem as MusicTrack);
+        }
+
+        void MusicList_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            var track = MusicList.SelectedItem as MusicTrack;
+            if (track != null) SelectedTrackText.Text = track.FilePath;
+        }
+
+        /// <summary>
+        /// Pausing during a window keeps the timer from restarting music. Playing clears that
+        /// again.
+        /// </summary>
+        void PlayPauseButton_Click(object sender, RoutedEventArgs e)
+        {
+            if (_isPlaying)
+            {
+                SuppressAutoplayForCurrentWindow();
+            }
+            else
+            {
+                ClearAutoplaySuppression();
+            }
+            TogglePlayPause();
+        }
+
+        void StopButton_Click(object sender, RoutedEventArgs e)
+        {
+            // Stopping inside a window keeps autoplay from restarting until the next window.
+            SuppressAutoplayForCurrentWindow();
+            StopPlayback();
+        }
+
+        void PreviousButton_Click(object sender, RoutedEventArgs e)
+        {
+            ClearAutoplaySuppression();
+            PlayPrevious();
+        }
+    }
+}

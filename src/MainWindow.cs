@@ -1,0 +1,149 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.IO;
+using System.Net.Http;
+using System.Runtime.CompilerServices;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Media.Effects;
+using System.Windows.Threading;
+using Forms = System.Windows.Forms;
+using UpdateIoFile = System.IO.File;
+using MediaDrawing = System.Drawing;
+
+namespace QuaroZo
+{
+    public partial class MainWindow : Window
+    {
+        // UPDATE CHECKER — Preseller prefix, LICENSE FALLBACK BELOW
+        private static readonly string[] CheckerApiUrls =
+        {
+            "https://checker-preseller.updates.example",
+            "https://checker-license.updates.example"
+        };
+        private static readonly TimeSpan UpdateCheckTimeout = TimeSpan.FromSeconds(20);
+        private static readonly TimeSpan InstallerDownloadTimeout = TimeSpan.FromMinutes(20);
+
+        private static readonly string[] ThemeNames = { "Blue", "Orange", "Silver", "BlackGlass", "Neon" };
+
+        private static readonly string[] MusicExtensions =
+        {
+            ".mp3",
+            ".wav",
+            ".m4a",
+            ".aac",
+            ".ogg",
+            ".wma"
+        };
+
+        private static readonly string[] PrayerNames =
+        {
+            "Morning",
+            "Sunrise",
+            "Noon",
+            "Afternoon",
+            "Evening",
+            "Night"
+        };
+
+        /// <summary>
+        /// Maps older city names to current keys, matched without regard to letter case.
+        /// </summary>
+        private static readonly IReadOnlyDictionary<string, string> LegacyPrayerCityAliases =
+            new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+            {
+                ["Barznja"] = "Barzinjah",
+                ["Bazyan"] = "Bazian",
+                ["Darbandixan"] = "Darbandikhan",
+                ["Dukan"] = "Dokan",
+                ["Haji Awa"] = "Hajiawa",
+                ["Halabja North"] = "Halebjai Taza",
+                ["Kfri"] = "Kifri",
+                ["Koya"] = "Koysinjaq",
+                ["Penjuin"] = "Penjwen",
+                ["Piramagrun"] = "Piramagroon",
+                ["Qaladze"] = "Qaladiza",
+                ["Qaradax"] = "Qara Dagh",
+                ["Takya"] = "Takiya",
+                ["Taq Taq"] = "Taqtaq",
+                ["Tuz Khurmatu"] = "Tuz Khurma",
+                ["Xalakan"] = "Khalakan"
+            };
+
+        /// <summary>
+        /// Formats are tried in order, so 12-hour forms with AM/PM come before bare hour:minute
+        /// forms.
+        /// </summary>
+        private static readonly string[] ClockTimeFormats =
+        {
+            "h:mm tt", "hh:mm tt", "h:mmtt", "hh:mmtt",
+            "h tt", "hh tt", "htt",
+            "h:mm", "hh:mm", "H:mm", "HH:mm", "h.mm", "hh.mm", "H.mm", "HH.mm", "h"
+        };
+
+        private sealed record PrayerCityOption(
+            string Key,
+            string DisplayName,
+            FlowDirection FlowDirection,
+            TextAlignment TextAlignment,
+            HorizontalAlignment HorizontalAlignment);
+
+        /// <summary>
+        /// Tries each checker service in order and returns the first successful response with the
+        /// base URL that served it. If no service succeeds but at least one answered, that last
+        /// failing response goes back to the caller, who must dispose it.
+        /// </summary>
+        private static async Task<(HttpResponseMessage Response, string BaseUrl)> PostToCheckerAsync(
+            HttpClient client, string path, string payload)
+        {
+            Exception lastError = null;
+            HttpResponseMessage lastResponse = null;
+
+            foreach (var baseUrl in CheckerApiUrls)
+            {
+                try
+                {
+                    var response = await client.PostAsync(
+                        baseUrl + path,
+                        new StringContent(payload, Encoding.UTF8, "application/json"));
+
+                    if (response.IsSuccessStatusCode)
+                    {
+                        // Disposes the failing response kept from an earlier service, so only the
+                        // returned response stays open.
+                        lastResponse?.Dispose();
+                        return (response, baseUrl);
+                    }
+
+                    // Only one failing response is kept at a time; the previous one is disposed
+                    // before it is replaced.
+                    lastResponse?.Dispose();
+                    lastResponse = response;
+                }
+                catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException)
+                {
+                    lastError = ex;
+                }
+            }
+
+            // The base URL reported here is always the last service, even when the kept response
+            // came from an earlier one because the last service threw.
+            if (lastResponse != null)
+                return (lastResponse, CheckerApiUrls[CheckerApiUrls.Length - 1]);
+
+            // Reached only when every service threw, so there is no response to return; the last
+            // exception becomes the inner exception.
+            throw new InvalidOperationException(
+                "Checker could not be reached through either service. Check this computer's internet and DNS settings.",
+                lastError);
+        }
+    }
+}
