@@ -234,11 +234,10 @@ public partial class MainWindow
             ? new[] { "Noto Naskh Arabic", "Noto Sans Arabic", "Segoe UI", "Arial Unicode MS" }
             : new[] { "Sarchia Baran", "Noto Naskh Arabic", "Noto Sans Arabic", "Arial Unicode MS", "Segoe UI" };
 
-        // The first match is taken in system font enumeration order, not in the order of the
-        // candidate list, so the list says which fonts are acceptable rather than which one wins.
-        FontFamily installed = Fonts.SystemFontFamilies.FirstOrDefault(font =>
-            candidates.Any(candidate => font.Source.Equals(candidate, StringComparison.OrdinalIgnoreCase)));
-        return installed != null ? new FontFamily(installed.Source) : new FontFamily("Segoe UI");
+        // The candidates are in order of preference, so the first one that is installed wins.
+        string? installed = candidates.FirstOrDefault(candidate =>
+            Fonts.SystemFontFamilies.Any(font => font.Source.Equals(candidate, StringComparison.OrdinalIgnoreCase)));
+        return installed != null ? new FontFamily(installed) : new FontFamily("Segoe UI");
     }
 
     /// <summary>
@@ -403,6 +402,185 @@ public partial class MainWindow
         }
     }
 
+    /// <summary>
+    /// Shows the day's six times and the next prayer, Sunrise aside, and sets the next rebuild to
+    /// that prayer or midnight, whichever comes first. A day with no row shows no times.
+    /// </summary>
+    private void RefreshPrayerUi()
+    {
+        string[] names = string.Equals(_settings.Language, "ku", StringComparison.OrdinalIgnoreCase) ? KurdishPrayerNames
+            : string.Equals(_settings.Language, "ar", StringComparison.OrdinalIgnoreCase) ? ArabicPrayerNames
+            : PrayerNames;
+        DateTime now = DateTime.Now;
+        var today = GetPrayerTimes(now.Date);
+        PrayerTimesList.ItemsSource = today
+            .Select(prayer => new KeyValuePair<string, string>(names[prayer.Index], FormatClockTime(prayer.Time.TimeOfDay)))
+            .ToArray();
+
+        var next = today.Concat(GetPrayerTimes(now.Date.AddDays(1)))
+            .FirstOrDefault(prayer => prayer.Index != 1 && prayer.Time > now);
+        NextPrayerText.Text = next.Time == default ? "-" : $"{names[next.Index]}  {FormatClockTime(next.Time.TimeOfDay)}";
+        _prayerUiRefreshAt = next.Time != default && next.Time < now.Date.AddDays(1) ? next.Time : now.Date.AddDays(1);
+        UpdateAthanRotationText();
+    }
+
+    /// <summary>
+    /// The day's prayers by their index in PrayerNames, as times on that date.
+    /// </summary>
+    private List<(int Index, DateTime Time)> GetPrayerTimes(DateTime date)
+    {
+        var prayers = new List<(int Index, DateTime Time)>();
+        PrayerDay? day = _prayerDays.FirstOrDefault(candidate =>
+            candidate.Day == date.Day.ToString(CultureInfo.InvariantCulture) &&
+            candidate.Month == date.Month.ToString(CultureInfo.InvariantCulture));
+        for (int i = 0; day != null && i < day.Time.Length; i++)
+        {
+            if (TimeSpan.TryParseExact(day.Time[i], @"hh\:mm", CultureInfo.InvariantCulture, out TimeSpan time))
+                prayers.Add((i, date.Date + time));
+        }
+
+        return prayers;
+    }
+
+    /// <summary>
+    /// In the first minute of each prayer but Sunrise, once per prayer and day: playing music is
+    /// paused to resume after the silence, and the Athan plays. With no Athan file the silence
+    /// runs from the prayer time.
+    /// </summary>
+    private void CheckPrayerTriggers()
+    {
+        if (_isAthanPlaying || AutoAthanCheckBox.IsChecked != true)
+            return;
+
+        DateTime now = DateTime.Now;
+        foreach (var prayer in GetPrayerTimes(now.Date))
+        {
+            if (prayer.Index == 1 || now < prayer.Time || now >= prayer.Time.AddMinutes(1))
+                continue;
+
+            string key = $"{prayer.Time:yyyy-MM-dd HH:mm} {PrayerNames[prayer.Index]}";
+            if (_preSilencedPrayers.Add(key) && _isPlaying)
+            {
+                _musicPlayer.Pause();
+                _isPlaying = false;
+                _resumeMusicAfterPrayerSilence = true;
+                UpdateTransportControls();
+            }
+
+            if (_playedAthanPrayers.Add(key) && !PlayAthan())
+                StartPrayerSilence(prayer.Time);
+        }
+    }
+
+    /// <summary>
+    /// Plays this week's Athan on its own player and locks the controls until it ends or fails.
+    /// Returns false when the Azhans folder has no audio file.
+    /// </summary>
+    private bool PlayAthan()
+    {
+        string? file = GetCurrentAthanFile();
+        if (file == null)
+            return false;
+
+        _isAthanPlaying = true;
+        SetAppControlsEnabled(false);
+        _athanPlayer.Open(new Uri(file));
+        _athanPlayer.Play();
+        StatusText.Text = "Athan: " + Path.GetFileNameWithoutExtension(file);
+        return true;
+    }
+
+    private void FinishAthan()
+    {
+        _athanPlayer.Close();
+        _isAthanPlaying = false;
+        StartPrayerSilence(DateTime.Now);
+        SetAppControlsEnabled(true);
+    }
+
+    /// <summary>
+    /// Music stays silent for the set minutes from start; CheckPostAthanResume ends the silence.
+    /// </summary>
+    private void StartPrayerSilence(DateTime start)
+    {
+        _musicSilenceUntil = start.AddMinutes(_settings.OnlyMusicPauseMinutes);
+        _onlyMusicPauseActive = true;
+        ApplyMusicSilenceUiState();
+        UpdateOnlyMusicHintText();
+    }
+
+    /// <summary>
+    /// Moves the Athan on one file, in name order, for each week begun since the last move.
+    /// Weeks begin on Saturday. Returns null when the Azhans folder has no audio file.
+    /// </summary>
+    private string? GetCurrentAthanFile()
+    {
+        DateTime weekStart = DateTime.Today.AddDays(-(((int)DateTime.Today.DayOfWeek + 1) % 7));
+        string week = weekStart.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+        if (week != _settings.AthanWeekStart)
+        {
+            if (DateTime.TryParseExact(_settings.AthanWeekStart, "yyyy-MM-dd", CultureInfo.InvariantCulture,
+                DateTimeStyles.None, out DateTime savedWeek) && savedWeek < weekStart)
+                _settings.AthanIndex += (weekStart - savedWeek).Days / 7;
+            _settings.AthanWeekStart = week;
+            SaveSettings();
+        }
+
+        string[] files = GetAudioFiles(_azhansDir);
+        return files.Length == 0 ? null : files[_settings.AthanIndex % files.Length];
+    }
+
+    private void UpdateAthanRotationText()
+    {
+        string? file = GetCurrentAthanFile();
+        AthanFileText.Text = file == null ? "No Athan file in the Azhans folder" : Path.GetFileNameWithoutExtension(file);
+    }
+
+    private void RotateAthanButton_Click(object sender, RoutedEventArgs e)
+    {
+        _settings.AthanIndex++;
+        SaveSettings();
+        UpdateAthanRotationText();
+    }
+
+    private void AutoAthanCheckBox_Changed(object sender, RoutedEventArgs e)
+    {
+        if (!_isReady)
+            return;
+
+        _settings.AutoAthanEnabled = AutoAthanCheckBox.IsChecked == true;
+        SaveSettings();
+    }
+
+    private void OnlyMusicPauseBox_LostFocus(object sender, RoutedEventArgs e)
+    {
+        SaveOnlyMusicPauseFromUi();
+    }
+
+    private void OnlyMusicPauseBox_KeyDown(object sender, KeyEventArgs e)
+    {
+        if (e.Key == Key.Enter)
+            SaveOnlyMusicPauseFromUi();
+    }
+
+    /// <summary>
+    /// Takes whole minutes, 0 or more. Anything else is refused with a message and the saved
+    /// value goes back into the box.
+    /// </summary>
+    private void SaveOnlyMusicPauseFromUi()
+    {
+        if (!int.TryParse(OnlyMusicPauseBox.Text.Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out int minutes))
+        {
+            MessageBox.Show("Enter the silence duration as whole minutes, 0 or more.", "MyApp Player",
+                MessageBoxButton.OK, MessageBoxImage.Warning);
+            OnlyMusicPauseBox.Text = _settings.OnlyMusicPauseMinutes.ToString(CultureInfo.InvariantCulture);
+            return;
+        }
+
+        _settings.OnlyMusicPauseMinutes = minutes;
+        SaveSettings();
+    }
+
     private List<PrayerDay> LoadPrayerTimesForCity(string city)
     {
         IraqPrayerCity? record = FindPrayerCity(ResolvePrayerCityName(city));
@@ -461,11 +639,91 @@ public partial class MainWindow
         ApplyMusicSilenceUiState();
     }
 
-    private void LoadMusicSource(int source, bool updateWatcher = true, bool fromAutoRefresh = false)
+    /// <summary>
+    /// Every load reads the folders again, so forceReload changes nothing. restorePlaybackState
+    /// selects the source's saved next track in the list.
+    /// </summary>
+    private void LoadMusicSource(int source, bool updateWatcher = true, bool fromAutoRefresh = false, bool forceReload = true, bool restorePlaybackState = false)
     {
         _activeMusicSource = NormalizeMusicSource(source);
         LoadMusicFolders(updateWatcher, fromAutoRefresh);
+        if (restorePlaybackState)
+            MusicList.SelectedItem = GetTracksForSource(_activeMusicSource)
+                .FirstOrDefault(track => track.FilePath == GetNextMusicTrackPath(_activeMusicSource));
     }
+
+    /// <summary>
+    /// Reads the audio files of all three folders into _tracks, each folder in name order; a
+    /// missing or empty folder gives no tracks. The list shows the active source's tracks that
+    /// match the search text, and _currentIndex follows the current track.
+    /// </summary>
+    private void LoadMusicFolders(bool updateWatcher, bool fromAutoRefresh)
+    {
+        MusicTrack? current = _currentIndex >= 0 && _currentIndex < _tracks.Count ? _tracks[_currentIndex] : null;
+        _tracks.Clear();
+        for (int source = 1; source <= 3; source++)
+        {
+            int trackSource = source;
+            _tracks.AddRange(GetAudioFiles(GetMusicDirectory(source)).Select(file => new MusicTrack(trackSource, file)));
+        }
+
+        _currentIndex = current == null ? -1 : _tracks.IndexOf(current);
+        _tracksView.Refresh();
+        TrackCountText.Text = $"{GetTracksForSource(_activeMusicSource).Count} tracks";
+        UpdateCycleMusicFolderButtonText();
+        UpdateMusicFolderControls();
+        if (fromAutoRefresh)
+            StatusText.Text = $"{GetMusicSourceName(_activeMusicSource)} folder changed";
+        if (!updateWatcher)
+            return;
+
+        _musicWatcher?.Dispose();
+        _musicWatcher = null;
+        string folder = GetMusicDirectory(_activeMusicSource);
+        if (string.IsNullOrWhiteSpace(folder) || !Directory.Exists(folder))
+            return;
+
+        _musicWatcher = new FileSystemWatcher(folder);
+        _musicWatcher.Created += MusicWatcher_Changed;
+        _musicWatcher.Deleted += MusicWatcher_Changed;
+        _musicWatcher.Renamed += MusicWatcher_Changed;
+        _musicWatcher.EnableRaisingEvents = true;
+    }
+
+    private void MusicWatcher_Changed(object sender, FileSystemEventArgs e)
+    {
+        Dispatcher.BeginInvoke(new Action(() =>
+            LoadMusicSource(_activeMusicSource, updateWatcher: false, fromAutoRefresh: true)));
+    }
+
+    private static string[] GetAudioFiles(string? folder)
+    {
+        if (string.IsNullOrWhiteSpace(folder) || !Directory.Exists(folder))
+            return Array.Empty<string>();
+
+        return Directory.EnumerateFiles(folder)
+            .Where(file => MusicExtensions.Contains(Path.GetExtension(file), StringComparer.OrdinalIgnoreCase))
+            .OrderBy(file => Path.GetFileName(file), StringComparer.CurrentCultureIgnoreCase)
+            .ToArray();
+    }
+
+    private List<MusicTrack> GetTracksForSource(int source)
+    {
+        int normalizedSource = NormalizeMusicSource(source);
+        return _tracks.Where(track => track.Source == normalizedSource).ToList();
+    }
+
+    /// <summary>
+    /// The current track's path, or the active source's saved next track when none is current.
+    /// </summary>
+    private string? GetCurrentTrackPath()
+        => _currentIndex >= 0 && _currentIndex < _tracks.Count
+            ? _tracks[_currentIndex].FilePath
+            : GetNextMusicTrackPath(_activeMusicSource);
+
+    private int FindTrackIndexInSource(string? path, int source)
+        => GetTracksForSource(source).FindIndex(track =>
+            string.Equals(track.FilePath, path, StringComparison.OrdinalIgnoreCase));
 
     /// <summary>
     /// Unknown source numbers resolve to Music 1's folder through NormalizeMusicSource.

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.Drawing;
 using System.Globalization;
@@ -240,6 +241,38 @@ namespace QuaroZo
             return true;
         }
 
+        /// <summary>
+        /// Any of the three timer boxes saves its timer's enabled state, updates the summaries and
+        /// checks the schedule.
+        /// </summary>
+        void AutoplayCheckBox_Changed(object sender, RoutedEventArgs e)
+        {
+            if (!_isReady) return;
+            _settings.AutoplayEnabled = AutoplayCheckBox.IsChecked == true;
+            _settings.Music2AutoplayEnabled = Music2AutoplayCheckBox.IsChecked == true;
+            _settings.Music3AutoplayEnabled = Music3AutoplayCheckBox.IsChecked == true;
+            SaveSettings();
+            UpdateAutoplaySummaryText();
+            UpdateMusic2SummaryText();
+            UpdateMusic3SummaryText();
+            CheckAutoplaySchedule();
+        }
+
+        void TimeBox_LostFocus(object sender, RoutedEventArgs e)
+        {
+            SaveAutoplaySettingsFromUi(GetTimeBoxSource(sender));
+        }
+
+        void TimeBox_KeyDown(object sender, KeyEventArgs e)
+        {
+            if (e.Key == Key.Enter) SaveAutoplaySettingsFromUi(GetTimeBoxSource(sender));
+        }
+
+        int GetTimeBoxSource(object box)
+        {
+            return box == Music2StartBox || box == Music2EndBox ? 2 : box == Music3StartBox || box == Music3EndBox ? 3 : 1;
+        }
+
         void UpdateAutoplaySummaryText()
         {
             if (AutoplayHintText == null) return;
@@ -468,6 +501,31 @@ namespace QuaroZo
             {
                 StatusText.Text = "Prayer pause finished";
             }
+        }
+
+        /// <summary>
+        /// While the silence runs it shows when it ends, otherwise the language's hint.
+        /// </summary>
+        void UpdateOnlyMusicHintText()
+        {
+            var language = _settings.Language;
+            if (_onlyMusicPauseActive && _musicSilenceUntil.HasValue)
+            {
+                var until = _musicSilenceUntil.Value.ToString("h:mm tt", CultureInfo.InvariantCulture);
+                OnlyMusicHintText.Text = language switch
+                {
+                    "ku" => "بێدەنگی تا " + until,
+                    "ar" => "الصمت حتى " + until,
+                    _ => "Silence until " + until,
+                };
+                return;
+            }
+            OnlyMusicHintText.Text = language switch
+            {
+                "ku" => "0 = دوای کۆتایی بانگدان گۆرانی دەردەکەوێت",
+                "ar" => "0 = تتابع الموسيقى بعد انتهاء الأذان",
+                _ => "0 = resume when Athan ends",
+            };
         }
 
         /// <summary>
@@ -785,6 +843,50 @@ namespace QuaroZo
             Marshal.StructureToPtr(minMaxInfo, minMaxInfoPointer, false);
         }
 
+        const int WmGetMinMaxInfo = 0x0024;
+
+        [DllImport("user32.dll")]
+        static extern IntPtr MonitorFromWindow(IntPtr windowHandle, uint flags);
+
+        [DllImport("user32.dll")]
+        [return: MarshalAs(UnmanagedType.Bool)]
+        static extern bool GetMonitorInfo(IntPtr monitor, ref MonitorInfo monitorInfo);
+
+        [StructLayout(LayoutKind.Sequential)]
+        struct Win32Point
+        {
+            public int X;
+            public int Y;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        struct Win32Rect
+        {
+            public int Left;
+            public int Top;
+            public int Right;
+            public int Bottom;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        struct MonitorInfo
+        {
+            public int Size;
+            public Win32Rect Monitor;
+            public Win32Rect WorkArea;
+            public uint Flags;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        struct MinMaxInfo
+        {
+            public Win32Point Reserved;
+            public Win32Point MaxSize;
+            public Win32Point MaxPosition;
+            public Win32Point MinTrackSize;
+            public Win32Point MaxTrackSize;
+        }
+
         void MinimizeWindowButton_Click(object sender, RoutedEventArgs e)
         {
             WindowState = WindowState.Minimized;
@@ -798,6 +900,17 @@ namespace QuaroZo
         void CloseWindowButton_Click(object sender, RoutedEventArgs e)
         {
             Close();
+        }
+
+        /// <summary>
+        /// Closing hides the window to the tray. Only Exit in the tray menu, which sets
+        /// App.IsExiting first, closes it.
+        /// </summary>
+        void MainWindow_Closing(object sender, CancelEventArgs e)
+        {
+            if (App.IsExiting) return;
+            e.Cancel = true;
+            App.HideCurrentWindowToTray();
         }
 
         void Window_StateChanged(object sender, EventArgs e)
@@ -871,6 +984,158 @@ namespace QuaroZo
         {
             ClearAutoplaySuppression();
             PlayPrevious();
+        }
+
+        void NextButton_Click(object sender, RoutedEventArgs e)
+        {
+            ClearAutoplaySuppression();
+            PlayNextTrack();
+        }
+
+        void ShuffleButton_Click(object sender, RoutedEventArgs e)
+        {
+            _settings.Shuffle = !_settings.Shuffle;
+            SaveSettings();
+            UpdateTransportControls();
+        }
+
+        void RepeatButton_Click(object sender, RoutedEventArgs e)
+        {
+            _settings.Repeat = !_settings.Repeat;
+            SaveSettings();
+            UpdateTransportControls();
+        }
+
+        /// <summary>
+        /// Null does nothing, and a prayer pause or the Athan refuses the track with its message.
+        /// </summary>
+        void PlayTrack(MusicTrack? track)
+        {
+            if (track == null || IsMusicBlockedForPrayer()) return;
+            _musicPlayer.Open(new Uri(track.FilePath));
+            _musicPlayer.Play();
+            _isPlaying = true;
+            _currentIndex = _tracks.IndexOf(track);
+            MusicList.SelectedItem = track;
+            UpdateTransportControls();
+        }
+
+        /// <summary>
+        /// Pauses, resumes the open track, or plays the autoplay choice when no track is open.
+        /// </summary>
+        void TogglePlayPause()
+        {
+            if (_isPlaying)
+            {
+                _musicPlayer.Pause();
+                _isPlaying = false;
+                UpdateTransportControls();
+            }
+            else if (_musicPlayer.Source == null)
+            {
+                PlayTrack(GetAutoplayTrack());
+            }
+            else if (!IsMusicBlockedForPrayer())
+            {
+                _musicPlayer.Play();
+                _isPlaying = true;
+                UpdateTransportControls();
+            }
+        }
+
+        /// <summary>
+        /// Closes the track, so the next play starts the selected or current track again.
+        /// </summary>
+        void StopPlayback()
+        {
+            _musicPlayer.Stop();
+            _musicPlayer.Close();
+            _isPlaying = false;
+            _resumeMusicAfterPrayerSilence = false;
+            UpdateTransportControls();
+        }
+
+        void PlayPrevious()
+        {
+            var tracks = GetTracksForSource(_activeMusicSource);
+            if (tracks.Count == 0) return;
+            var index = FindTrackIndexInSource(GetCurrentTrackPath(), _activeMusicSource);
+            PlayTrack(tracks[index <= 0 ? tracks.Count - 1 : index - 1]);
+        }
+
+        /// <summary>
+        /// Plays the active source's next track, wrapping at the end, or a random one with Shuffle.
+        /// It is saved as the source's next track, so the next start continues there.
+        /// </summary>
+        void PlayNextTrack()
+        {
+            var tracks = GetTracksForSource(_activeMusicSource);
+            if (tracks.Count == 0) return;
+            var playedPath = GetCurrentTrackPath();
+            var next = _settings.Shuffle
+                ? tracks[Random.Shared.Next(tracks.Count)]
+                : tracks[(FindTrackIndexInSource(playedPath, _activeMusicSource) + 1) % tracks.Count];
+            SetMusicLoopPoint(_activeMusicSource, playedPath, next.FilePath);
+            SaveSettings();
+            PlayTrack(next);
+        }
+
+        void MusicPlayer_MediaEnded(object? sender, EventArgs e)
+        {
+            _isPlaying = false;
+            if (_settings.Repeat && _currentIndex >= 0)
+                PlayTrack(_tracks[_currentIndex]);
+            else
+                PlayNextTrack();
+            UpdateTransportControls();
+        }
+
+        void MusicPlayer_MediaFailed(object? sender, ExceptionEventArgs e)
+        {
+            _isPlaying = false;
+            UpdateTransportControls();
+            StatusText.Text = "Could not play this file: " + e.ErrorException.Message;
+        }
+
+        void UpdateTransportControls()
+        {
+            PlayPauseButton.Content = _isPlaying ? "⏸" : "▶";
+            ShuffleButton.Opacity = _settings.Shuffle ? 1 : 0.45;
+            RepeatButton.Opacity = _settings.Repeat ? 1 : 0.45;
+            NowPlayingText.Text = _musicPlayer.Source != null && _currentIndex >= 0 && _currentIndex < _tracks.Count
+                ? _tracks[_currentIndex].Title
+                : _settings.Language switch
+                {
+                    "ku" => "هیچ گۆرانییەک لێنادرێت",
+                    "ar" => "لا يوجد تشغيل",
+                    _ => "Nothing playing",
+                };
+        }
+
+        void VolumeSlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
+        {
+            _musicPlayer.Volume = e.NewValue;
+            if (!_isReady) return;
+            _settings.Volume = e.NewValue;
+            SaveSettings();
+        }
+
+        /// <summary>
+        /// Follows the position on each timer tick, except while the user holds the slider.
+        /// </summary>
+        void UpdateProgressSlider()
+        {
+            if (ProgressSlider.IsMouseCaptureWithin || !_musicPlayer.NaturalDuration.HasTimeSpan) return;
+            _updatingProgress = true;
+            ProgressSlider.Maximum = _musicPlayer.NaturalDuration.TimeSpan.TotalSeconds;
+            ProgressSlider.Value = _musicPlayer.Position.TotalSeconds;
+            _updatingProgress = false;
+        }
+
+        void ProgressSlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
+        {
+            if (!_updatingProgress && _musicPlayer.NaturalDuration.HasTimeSpan)
+                _musicPlayer.Position = TimeSpan.FromSeconds(e.NewValue);
         }
     }
 }

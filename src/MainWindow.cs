@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
 using System.Runtime.CompilerServices;
@@ -54,6 +55,26 @@ namespace QuaroZo
             "Night"
         };
 
+        private static readonly string[] KurdishPrayerNames =
+        {
+            "بەیانی",
+            "خۆرهەڵاتن",
+            "نیوەڕۆ",
+            "عەسر",
+            "ئێوارە",
+            "خەوتنان"
+        };
+
+        private static readonly string[] ArabicPrayerNames =
+        {
+            "الفجر",
+            "الشروق",
+            "الظهر",
+            "العصر",
+            "المغرب",
+            "العشاء"
+        };
+
         /// <summary>
         /// Maps older city names to current keys, matched without regard to letter case.
         /// </summary>
@@ -97,6 +118,57 @@ namespace QuaroZo
             HorizontalAlignment HorizontalAlignment);
 
         /// <summary>
+        /// Checks once for a newer version after the window has loaded. On the user's yes, the
+        /// installer is downloaded to the temp folder, started, and the program exits. Any failure
+        /// leaves one line in StatusText.
+        /// </summary>
+        private async void MainWindow_Loaded(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                var credentials = App.GetUpdateCredentials();
+                var payload = JsonSerializer.Serialize(new
+                {
+                    AppCode = credentials.AppCode,
+                    Serial = credentials.Serial,
+                    HardwareId = credentials.HardwareId,
+                    Version = typeof(MainWindow).Assembly.GetName().Version?.ToString()
+                });
+                using var client = new HttpClient { Timeout = UpdateCheckTimeout };
+                var (response, baseUrl) = await PostToCheckerAsync(client, "/api/update/check", payload);
+                using (response)
+                {
+                    if (!response.IsSuccessStatusCode)
+                    {
+                        StatusText.Text = $"Update check refused ({(int)response.StatusCode}).";
+                        return;
+                    }
+
+                    using var answer = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
+                    if (!answer.RootElement.GetProperty("UpdateAvailable").GetBoolean())
+                        return;
+
+                    var version = answer.RootElement.GetProperty("Version").GetString();
+                    var downloadPath = answer.RootElement.GetProperty("DownloadPath").GetString();
+                    if (MessageBox.Show($"MyApp Player {version} is available. Download and install it now?",
+                            "MyApp Player", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
+                        return;
+
+                    using var downloader = new HttpClient { Timeout = InstallerDownloadTimeout };
+                    var installer = await downloader.GetByteArrayAsync(baseUrl + downloadPath);
+                    var installerPath = Path.Combine(Path.GetTempPath(), "MyAppPlayerUpdate.exe");
+                    await UpdateIoFile.WriteAllBytesAsync(installerPath, installer);
+                    Process.Start(new ProcessStartInfo(installerPath) { UseShellExecute = true });
+                    App.ExitForUpdate();
+                }
+            }
+            catch (Exception ex)
+            {
+                StatusText.Text = "Update check failed: " + ex.Message;
+            }
+        }
+
+        /// <summary>
         /// Tries each checker service in order and returns the first successful response with the
         /// base URL that served it. If no service succeeds but at least one answered, that last
         /// failing response goes back to the caller, who must dispose it.
@@ -106,6 +178,7 @@ namespace QuaroZo
         {
             Exception lastError = null;
             HttpResponseMessage lastResponse = null;
+            string lastResponseBaseUrl = null;
 
             foreach (var baseUrl in CheckerApiUrls)
             {
@@ -127,6 +200,7 @@ namespace QuaroZo
                     // before it is replaced.
                     lastResponse?.Dispose();
                     lastResponse = response;
+                    lastResponseBaseUrl = baseUrl;
                 }
                 catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException)
                 {
@@ -134,10 +208,9 @@ namespace QuaroZo
                 }
             }
 
-            // The base URL reported here is always the last service, even when the kept response
-            // came from an earlier one because the last service threw.
+            // The base URL reported here is the one of the service that gave the kept response.
             if (lastResponse != null)
-                return (lastResponse, CheckerApiUrls[CheckerApiUrls.Length - 1]);
+                return (lastResponse, lastResponseBaseUrl);
 
             // Reached only when every service threw, so there is no response to return; the last
             // exception becomes the inner exception.

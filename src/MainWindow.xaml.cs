@@ -4,22 +4,172 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
+using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Runtime;
 using System.Security.Cryptography;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
+using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Threading;
 using WpfMediaPlayer = System.Windows.Media.MediaPlayer;
-using WpfMediaState = System.Windows.Media.MediaState;
+using WpfMediaState = System.Windows.Controls.MediaState;
 using WpfMessageBox = System.Windows.MessageBox;
 
 namespace QuaroZo;
 
 public partial class MainWindow : Window
 {
+    private static readonly string SettingsPath = Path.Combine(AppContext.BaseDirectory, "settings.json");
+
+    private AppSettings _settings;
+    private int _activeMusicSource = 1;
+    private readonly WpfMediaPlayer _musicPlayer = new();
+    private readonly WpfMediaPlayer _athanPlayer = new();
+    private readonly List<MusicTrack> _tracks = new();
+    private readonly ICollectionView _tracksView;
+    private FileSystemWatcher? _musicWatcher;
+    private int _currentIndex = -1;
+    private bool _isPlaying;
+    private bool _isReady;
+    private bool _isAthanPlaying;
+    private bool _updatingProgress;
+    private DateTime? _musicSilenceUntil;
+    private bool _onlyMusicPauseActive;
+    private bool _resumeMusicAfterPrayerSilence;
+    private bool _autoplaySuppressedByUser;
+    private bool _wasInAutoplayWindow;
+    private string? _currentAutoplayWindowKey;
+    private string? _autoplayNoTracksNotifiedKey;
+    private readonly string _iraqPrayerJsonPath;
+    private List<IraqPrayerCity> _iraqPrayerCities = new();
+    private List<PrayerDay> _prayerDays = new();
+    private DateTime _prayerUiRefreshAt;
+    private readonly HashSet<string> _preSilencedPrayers = new();
+    private readonly HashSet<string> _playedAthanPrayers = new();
+    private readonly string _azhansDir;
+    private HwndSource? _windowSource;
+
+    public MainWindow()
+    {
+        InitializeComponent();
+        _iraqPrayerJsonPath = Path.Combine(AppContext.BaseDirectory, "Data", "iraq-prayer-times.json");
+        _azhansDir = Path.Combine(AppContext.BaseDirectory, "Azhans");
+        _settings = LoadSettings();
+
+        ThemeComboBox.ItemsSource = ThemeNames.ToDictionary(name => name, GetThemeDisplayName);
+        ThemeComboBox.SelectedValue = _settings.Theme;
+        ApplyTheme(_settings.Theme);
+        LanguageComboBox.SelectedValue = _settings.Language;
+        ApplyLanguage(_settings.Language);
+        UpdateWindowStateIcon();
+
+        _musicPlayer.MediaEnded += MusicPlayer_MediaEnded;
+        _musicPlayer.MediaFailed += MusicPlayer_MediaFailed;
+        _athanPlayer.MediaEnded += (_, _) => FinishAthan();
+        _athanPlayer.MediaFailed += (_, _) => FinishAthan();
+        VolumeSlider.Value = _settings.Volume;
+        _tracksView = CollectionViewSource.GetDefaultView(_tracks);
+        _tracksView.Filter = item => item is MusicTrack track && track.Source == _activeMusicSource &&
+            track.Title.Contains(SearchBox.Text, StringComparison.OrdinalIgnoreCase);
+        MusicList.ItemsSource = _tracksView;
+        LoadMusicSource(1, restorePlaybackState: true);
+
+        AutoplayCheckBox.IsChecked = _settings.AutoplayEnabled;
+        Music2AutoplayCheckBox.IsChecked = _settings.Music2AutoplayEnabled;
+        Music3AutoplayCheckBox.IsChecked = _settings.Music3AutoplayEnabled;
+        AutoplayStartBox.Text = _settings.AutoplayStartTime;
+        AutoplayEndBox.Text = _settings.AutoplayEndTime;
+        Music2StartBox.Text = _settings.Music2StartTime;
+        Music2EndBox.Text = _settings.Music2EndTime;
+        Music3StartBox.Text = _settings.Music3StartTime;
+        Music3EndBox.Text = _settings.Music3EndTime;
+        UpdateAutoplaySummaryText();
+        UpdateMusic2SummaryText();
+        UpdateMusic3SummaryText();
+
+        Directory.CreateDirectory(_azhansDir);
+        AutoAthanCheckBox.IsChecked = _settings.AutoAthanEnabled;
+        OnlyMusicPauseBox.Text = _settings.OnlyMusicPauseMinutes.ToString(CultureInfo.InvariantCulture);
+        // The calendar loads after ApplyLanguage so that its load message stays in SubtitleText.
+        LoadIraqPrayerCalendar();
+        LoadPrayerTimes();
+        PopulatePrayerCitySelector();
+        RefreshPrayerUi();
+
+        var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+        timer.Tick += Timer_Tick;
+        timer.Start();
+        _isReady = true;
+    }
+
+    /// <summary>
+    /// Prayer checks run before the schedule check, so a prayer blocks autoplay first.
+    /// </summary>
+    private void Timer_Tick(object? sender, EventArgs e)
+    {
+        if (DateTime.Now >= _prayerUiRefreshAt)
+            RefreshPrayerUi();
+        CheckPrayerTriggers();
+        CheckPostAthanResume();
+        CheckAutoplaySchedule();
+        UpdateProgressSlider();
+    }
+
+    /// <summary>
+    /// A missing or unreadable file gives the defaults. Stored times that do not parse get the
+    /// default times back.
+    /// </summary>
+    private static AppSettings LoadSettings()
+    {
+        AppSettings settings;
+        try
+        {
+            settings = JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(SettingsPath)) ?? new AppSettings();
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
+        {
+            settings = new AppSettings();
+        }
+
+        settings.AutoplayStartTime = NormalizeClockTimeSetting(settings.AutoplayStartTime, "4:00 PM");
+        settings.AutoplayEndTime = NormalizeClockTimeSetting(settings.AutoplayEndTime, "10:30 PM");
+        settings.Music2StartTime = NormalizeClockTimeSetting(settings.Music2StartTime, "10:30 PM");
+        settings.Music2EndTime = NormalizeClockTimeSetting(settings.Music2EndTime, "4:00 AM");
+        settings.Music3StartTime = NormalizeClockTimeSetting(settings.Music3StartTime, "1:00 AM");
+        settings.Music3EndTime = NormalizeClockTimeSetting(settings.Music3EndTime, "2:00 AM");
+        return settings;
+    }
+
+    private void SaveSettings()
+    {
+        File.WriteAllText(SettingsPath, JsonSerializer.Serialize(_settings, new JsonSerializerOptions { WriteIndented = true }));
+    }
+
+    private void ThemeComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (!_isReady || ThemeComboBox.SelectedValue is not string theme)
+            return;
+
+        _settings.Theme = theme;
+        ApplyTheme(theme);
+        SaveSettings();
+    }
+
+    private void ApplyTheme(string theme)
+    {
+        foreach (var color in GetThemeColors(theme))
+            Resources[color.Key] = BrushFromHex(color.Value);
+        Background = CreateWindowThemeBrush(theme);
+        HeaderBorder.Background = CreateHeaderThemeBrush(theme);
+        FooterBorder.Background = CreateFooterThemeBrush(theme);
+    }
+
     /// <summary>
     /// Maps a theme name to the colour for each named brush resource. Any name other than the four
     /// listed, including null, gets the last set. Every set must define the same keys so a theme
@@ -568,11 +718,9 @@ public partial class MainWindow : Window
             OnlyMusicHintText.Text = "0 = resume when Athan ends";
         }
 
-        // These Kurdish-only assignments run after the main branch and override it. For Kurdish,
-        // the library label ends up empty.
+        // These Kurdish-only assignments run after the main branch and override it.
         if (isKurdish)
         {
-            LibraryLabel.Text = string.Empty;
             AthanLabel.Text = "بانگدان";
             OpenAzhansButton.Content = "بوخچەی بانگدان";
         }
