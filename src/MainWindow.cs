@@ -107,7 +107,7 @@ namespace QuaroZo
         {
             "h:mm tt", "hh:mm tt", "h:mmtt", "hh:mmtt",
             "h tt", "hh tt", "htt",
-            "h:mm", "hh:mm", "H:mm", "HH:mm", "h.mm", "hh.mm", "H.mm", "HH.mm", "h"
+            "h:mm", "hh:mm", "H:mm", "HH:mm", "h.mm", "hh.mm", "H.mm", "HH.mm", "%h"
         };
 
         private sealed record PrayerCityOption(

@@ -12,11 +12,12 @@ public class ScheduleTests
     }
 
     [Fact]
-    public void ClockTimesPreferAfternoonOnlyForBareHours()
+    public void ClockTimesPreferAfternoonForBareHoursAndRefuseBadTimes()
     {
         Assert.Equal(new TimeSpan(16, 0, 0), Parse("4:00"));
         Assert.Equal(new TimeSpan(4, 0, 0), Parse("04:00"));
         Assert.Equal(new TimeSpan(22, 30, 0), Parse("10:30 PM"));
+        Assert.Null(Parse("25:99"));
         Assert.Null(Parse("  "));
     }
 
