@@ -645,7 +645,6 @@ public partial class MainWindow : Window
             WeeklyRotationLabel.Text = "گۆڕینی هەفتانە";
             OnlyMusicTitle.Text = "ماوەی بێدەنگی دوای بانگ";
             OnlyMusicPauseLabel.Text = "ماوە (خولەک)";
-            OnlyMusicHintText.Text = "0 = دوای کۆتایی بانگدان گۆرانی دەردەکەوێت";
         }
         else if (isArabic)
         {
@@ -680,7 +679,6 @@ public partial class MainWindow : Window
             WeeklyRotationLabel.Text = "تبديل أسبوعي";
             OnlyMusicTitle.Text = "مدة الصمت بعد الأذان";
             OnlyMusicPauseLabel.Text = "المدة (دقيقة)";
-            OnlyMusicHintText.Text = "0 = تتابع الموسيقى بعد انتهاء الأذان";
         }
         else
         {
@@ -715,7 +713,6 @@ public partial class MainWindow : Window
             WeeklyRotationLabel.Text = "Weekly rotation";
             OnlyMusicTitle.Text = "Silence duration after Athan";
             OnlyMusicPauseLabel.Text = "Minutes";
-            OnlyMusicHintText.Text = "0 = resume when Athan ends";
         }
 
         // These Kurdish-only assignments run after the main branch and override it.
@@ -757,5 +754,6 @@ public partial class MainWindow : Window
         PopulatePrayerCitySelector();
         RefreshPrayerUi();
         UpdateTransportControls();
+        UpdateOnlyMusicHintText();
     }
 }
