@@ -137,12 +137,13 @@ public partial class MainWindow : Window
             settings = new AppSettings();
         }
 
-        settings.AutoplayStartTime = NormalizeClockTimeSetting(settings.AutoplayStartTime, "4:00 PM");
-        settings.AutoplayEndTime = NormalizeClockTimeSetting(settings.AutoplayEndTime, "10:30 PM");
-        settings.Music2StartTime = NormalizeClockTimeSetting(settings.Music2StartTime, "10:30 PM");
-        settings.Music2EndTime = NormalizeClockTimeSetting(settings.Music2EndTime, "4:00 AM");
-        settings.Music3StartTime = NormalizeClockTimeSetting(settings.Music3StartTime, "1:00 AM");
-        settings.Music3EndTime = NormalizeClockTimeSetting(settings.Music3EndTime, "2:00 AM");
+        var defaults = new AppSettings();
+        settings.AutoplayStartTime = NormalizeClockTimeSetting(settings.AutoplayStartTime, defaults.AutoplayStartTime);
+        settings.AutoplayEndTime = NormalizeClockTimeSetting(settings.AutoplayEndTime, defaults.AutoplayEndTime);
+        settings.Music2StartTime = NormalizeClockTimeSetting(settings.Music2StartTime, defaults.Music2StartTime);
+        settings.Music2EndTime = NormalizeClockTimeSetting(settings.Music2EndTime, defaults.Music2EndTime);
+        settings.Music3StartTime = NormalizeClockTimeSetting(settings.Music3StartTime, defaults.Music3StartTime);
+        settings.Music3EndTime = NormalizeClockTimeSetting(settings.Music3EndTime, defaults.Music3EndTime);
         return settings;
     }
 
