@@ -416,6 +416,8 @@ public partial class MainWindow
         PrayerTimesList.ItemsSource = today
             .Select(prayer => new KeyValuePair<string, string>(names[prayer.Index], FormatClockTime(prayer.Time.TimeOfDay)))
             .ToArray();
+        // The new rows and, at start, the window exist only after layout, so the walk runs again then.
+        Dispatcher.BeginInvoke(DispatcherPriority.Loaded, new Action(() => ApplyTextDirection(names != PrayerNames)));
 
         var next = today.Concat(GetPrayerTimes(now.Date.AddDays(1)))
             .FirstOrDefault(prayer => prayer.Index != 1 && prayer.Time > now);

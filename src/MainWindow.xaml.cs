@@ -74,6 +74,8 @@ public partial class MainWindow : Window
         _athanPlayer.MediaEnded += (_, _) => FinishAthan();
         _athanPlayer.MediaFailed += (_, _) => FinishAthan();
         VolumeSlider.Value = _settings.Volume;
+        // A saved 0 raises no ValueChanged, so the player takes the slider's value here.
+        _musicPlayer.Volume = VolumeSlider.Value;
         _tracksView = CollectionViewSource.GetDefaultView(_tracks);
         _tracksView.Filter = item => item is MusicTrack track && track.Source == _activeMusicSource &&
             track.Title.Contains(SearchBox.Text, StringComparison.OrdinalIgnoreCase);
