@@ -361,6 +361,8 @@ public partial class MainWindow
             return;
 
         PrayerCityComboBox.IsEnabled = false;
+        string previousCity = _settings.PrayerCity;
+        var previousPrayerDays = _prayerDays;
         try
         {
             var selectedPrayerDays = LoadPrayerTimesForCity(selectedCity);
@@ -392,9 +394,14 @@ public partial class MainWindow
             CheckPrayerTriggers();
             StatusText.Text = GetLocalizedCityDisplayName(selectedCity);
         }
-        catch
+        catch (Exception ex)
         {
+            // A failed save or refresh puts the previous city and days back, so the selector returns to it.
+            _prayerDays = previousPrayerDays;
+            _settings.PrayerCity = previousCity;
             PrayerCityComboBox.SelectedValue = _settings.PrayerCity;
+            RefreshPrayerUi();
+            StatusText.Text = "Could not change the prayer city: " + ex.Message;
         }
         finally
         {
