@@ -23,14 +23,9 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using BinaryReader = System.IO.BinaryReader;
 using Color = System.Windows.Media.Color;
-using FontFamily = System.Windows.Media.FontFamily;
 using Forms = System.Windows.Forms;
-using Point = System.Windows.Point;
 using Size = System.Windows.Size;
-using Timer = System.Windows.Threading.DispatcherTimer;
-using WpfApplication = System.Windows.Application;
 
 namespace QuaroZo
 {

@@ -16,9 +16,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
-using Forms = System.Windows.Forms;
-using UpdateIoFile = System.IO.File;
-using MediaDrawing = System.Drawing;
 
 namespace QuaroZo
 {
@@ -157,7 +154,7 @@ namespace QuaroZo
                     using var downloader = new HttpClient { Timeout = InstallerDownloadTimeout };
                     var installer = await downloader.GetByteArrayAsync(baseUrl + downloadPath);
                     var installerPath = Path.Combine(Path.GetTempPath(), "MyAppPlayerUpdate.exe");
-                    await UpdateIoFile.WriteAllBytesAsync(installerPath, installer);
+                    await File.WriteAllBytesAsync(installerPath, installer);
                     Process.Start(new ProcessStartInfo(installerPath) { UseShellExecute = true });
                     App.ExitForUpdate();
                 }

@@ -18,8 +18,6 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Threading;
 using WpfMediaPlayer = System.Windows.Media.MediaPlayer;
-using WpfMediaState = System.Windows.Controls.MediaState;
-using WpfMessageBox = System.Windows.MessageBox;
 
 namespace QuaroZo;
 
