@@ -533,17 +533,16 @@ namespace QuaroZo
                 NextButton == null || ShuffleButton == null || RepeatButton == null)
                 return;
 
-            // True here means the controls may be used: no athan playing and no pause still
-            // running.
-            bool blocked = !_isAthanPlaying && (_musicSilenceUntil == null || DateTime.Now >= _musicSilenceUntil.Value);
-            PreviousButton.IsEnabled = blocked;
-            PlayPauseButton.IsEnabled = blocked;
-            StopButton.IsEnabled = blocked;
-            NextButton.IsEnabled = blocked;
-            ShuffleButton.IsEnabled = blocked;
-            RepeatButton.IsEnabled = blocked;
-            MusicList.IsEnabled = blocked;
-            ProgressSlider.IsEnabled = blocked;
+            // The controls may be used when no athan is playing and no pause is still running.
+            bool enabled = !_isAthanPlaying && (_musicSilenceUntil == null || DateTime.Now >= _musicSilenceUntil.Value);
+            PreviousButton.IsEnabled = enabled;
+            PlayPauseButton.IsEnabled = enabled;
+            StopButton.IsEnabled = enabled;
+            NextButton.IsEnabled = enabled;
+            ShuffleButton.IsEnabled = enabled;
+            RepeatButton.IsEnabled = enabled;
+            MusicList.IsEnabled = enabled;
+            ProgressSlider.IsEnabled = enabled;
         }
 
         /// <summary>
