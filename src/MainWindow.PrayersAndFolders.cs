@@ -652,10 +652,7 @@ public partial class MainWindow
         MusicTrack? current = _currentIndex >= 0 && _currentIndex < _tracks.Count ? _tracks[_currentIndex] : null;
         _tracks.Clear();
         for (int source = 1; source <= 3; source++)
-        {
-            int trackSource = source;
-            _tracks.AddRange(GetAudioFiles(GetMusicDirectory(source)).Select(file => new MusicTrack(trackSource, file)));
-        }
+            _tracks.AddRange(GetAudioFiles(GetMusicDirectory(source)).Select(file => new MusicTrack(source, file)));
 
         _currentIndex = current == null ? -1 : _tracks.IndexOf(current);
         _tracksView.Refresh();

@@ -166,9 +166,7 @@ namespace QuaroZo
             {
                 return;
             }
-            var now = DateTime.Now.TimeOfDay;
-            var inWindow = IsTimeInsideWindow(now, start, end);
-            if (inWindow)
+            if (IsTimeInsideWindow(DateTime.Now.TimeOfDay, start, end))
             {
                 _autoplaySuppressedByUser = true;
             }
@@ -314,7 +312,7 @@ namespace QuaroZo
         void ShowAutoplayValidation(int source, string message)
         {
             source = NormalizeMusicSource(source);
-            var hint = (source == 2 ? Music2HintText : source == 3 ? Music3HintText : AutoplayHintText);
+            var hint = source == 2 ? Music2HintText : source == 3 ? Music3HintText : AutoplayHintText;
             if (hint == null) return;
             hint.Text = message;
             hint.Foreground = new SolidColorBrush(Color.FromRgb(248, 113, 113));
@@ -387,9 +385,7 @@ namespace QuaroZo
         /// </summary>
         static string FormatClockTime(TimeSpan value)
         {
-            var dt = DateTime.Today;
-            dt = dt.Add(value);
-            return dt.ToString("h:mm tt", CultureInfo.InvariantCulture);
+            return DateTime.Today.Add(value).ToString("h:mm tt", CultureInfo.InvariantCulture);
         }
 
         /// <summary>

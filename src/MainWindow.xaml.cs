@@ -359,13 +359,12 @@ public partial class MainWindow : Window
         // An absolute Viewbox matching the background rectangle makes the brush show exactly the
         // 0,0 to 1200,760 area. Changing it here without changing the rectangle would crop or pad
         // the picture.
-        var brush = new DrawingBrush(drawingGroup)
+        return new DrawingBrush(drawingGroup)
         {
             Stretch = Stretch.Fill,
             Viewbox = new Rect(0, 0, 1200, 760),
             ViewboxUnits = BrushMappingMode.Absolute
         };
-        return brush;
     }
 
     /// <summary>
@@ -487,13 +486,12 @@ public partial class MainWindow : Window
 
         // Same absolute 1200 x 760 viewbox as the base rectangle, with the stretch rules explained
         // for BlackGlass.
-        var brush = new DrawingBrush(drawingGroup)
+        return new DrawingBrush(drawingGroup)
         {
             Stretch = Stretch.Fill,
             Viewbox = new Rect(0, 0, 1200, 760),
             ViewboxUnits = BrushMappingMode.Absolute
         };
-        return brush;
     }
 
     /// <summary>
