@@ -21,7 +21,7 @@ namespace QuaroZo
 {
     public partial class MainWindow : Window
     {
-        // UPDATE CHECKER — Preseller prefix, LICENSE FALLBACK BELOW
+        // The update check tries the preseller service first and the license service after it.
         private static readonly string[] CheckerApiUrls =
         {
             "https://checker-preseller.updates.example",
